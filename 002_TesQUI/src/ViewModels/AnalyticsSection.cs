@@ -1,0 +1,7 @@
+namespace TesQ.UI.ViewModels;
+
+public enum AnalyticsSection
+{
+    Stats,
+    FocusLog
+}

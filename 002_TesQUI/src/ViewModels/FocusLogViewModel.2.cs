@@ -1,0 +1,1 @@
+namespace TesQ.UI.ViewModels;
