@@ -499,7 +499,7 @@ public class QueueManager : IQueueService
         }, "완료된 카테고리 목록을 불러오는 중 오류가 발생했습니다.");
     }
 
-    public (string l1, string l2) GetFocusedTitles() => ExecuteDbOperation(() =>
+    public (string l1Title, string l2Title) GetFocusedTitles() => ExecuteDbOperation(() =>
     {
         using var db = _dbFactory();
         var l1 = GetFocusedL1Id();
@@ -1086,7 +1086,7 @@ public class QueueManager : IQueueService
     }
 
     /// <summary>아직 발화되지 않았으며 알람 시각이 지난 항목.</summary>
-    public List<(TaskAlarm Alarm, string TaskTitle)> GetPendingAlarms()
+    public List<(TaskAlarm Alarm, string Title)> GetPendingAlarms()
     {
         return ExecuteDbOperation(() =>
         {
@@ -1105,7 +1105,7 @@ public class QueueManager : IQueueService
     }
 
     /// <summary>알람관리 화면용 — 예정된 것 → 완료된 것, 각각 알람 시각순 정렬.</summary>
-    public List<(TaskAlarm Alarm, string TaskTitle)> GetAllAlarms()
+    public List<(TaskAlarm Alarm, string Title)> GetAllAlarms()
     {
         return ExecuteDbOperation(() =>
         {

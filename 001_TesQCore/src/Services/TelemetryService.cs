@@ -87,7 +87,7 @@ public static class TelemetryService
                 taskCompleted = db.Tasks.Count(t => t.Status == "Done" && t.UpdatedAt >= localStart && t.UpdatedAt <= localEnd);
                 // This sums DeferCount for tasks updated in the window. It is not the number of
                 // deferrals made in the window. The null result of an empty sum becomes 0.
-                taskDeferred = db.Tasks.Where(t => t.UpdatedAt >= localStart && t.UpdatedAt <= localEnd && t.DeferCount > 0).Sum(t => t.DeferCount) ?? 0;
+                taskDeferred = db.Tasks.Where(t => t.UpdatedAt >= localStart && t.UpdatedAt <= localEnd && t.DeferCount > 0).Sum(t => (int?)t.DeferCount) ?? 0;
                 pomodoroCount = db.FocusLogs.Count(f => f.FocusStart >= localStart && f.FocusStart <= localEnd);
             }
 

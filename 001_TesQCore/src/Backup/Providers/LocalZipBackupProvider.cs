@@ -138,7 +138,8 @@ public class LocalZipBackupProvider : IBackupProvider
                 ExtractEntry(dbEntry, options.DbTargetPath);
                 // Stale -wal and -shm files from the old database would otherwise be replayed
                 // against the restored file.
-                FileHelper.SafeDeleteWithSuffixes(options.DbTargetPath, "-wal", "-shm");
+                FileHelper.SafeDelete(options.DbTargetPath + "-wal");
+                FileHelper.SafeDelete(options.DbTargetPath + "-shm");
             }
         }
 
