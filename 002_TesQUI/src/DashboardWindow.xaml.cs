@@ -9,7 +9,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using TesQ.Core.Data.Entities;
+using TesQ.Core.Entities;
 using TesQ.Core.Services;
 using TesQ.Core.Settings;
 using TesQ.Core.Workspaces;
@@ -235,7 +235,7 @@ namespace TesQ.UI
                 // Only a fresh Add entry from PeekUndo gets the undo toast; other action types or
                 // older entries show nothing. The age check uses local DateTime.Now, so ExecutedAt
                 // has to be local time for the 2-second window to hold.
-                if (undo != null && undo.Action == UndoActionType.Add
+                if (undo != null && undo.Action == UndoActionType.AddTask
                     && (DateTime.Now - undo.ExecutedAt).TotalSeconds < 2)
                 {
                     FlashFooter($"+ \"{undo.Description}\" 추가", FlashType.Undo, () => ExecuteUndo());
@@ -310,7 +310,7 @@ namespace TesQ.UI
         {
             try
             {
-                if (msg == WmConst.WM_HOTKEY)
+                if (msg == Win32Static.WM_HOTKEY)
                 {
                     // Issue 64: HWND_BROADCAST 스팸 없음 — WindowManager.SendToMainProcess() 제거됨.
                     // Pairing: WindowManager.ToggleDashboard 의 IsVisible 분기와 동일하게 유지해야 함.
@@ -338,12 +338,12 @@ namespace TesQ.UI
                     // OverflowException that ToInt32 throws on 64-bit when the upper bits are set.
                     int iconMessage = (int)(lParam.ToInt64() & 0xFFFF);
 
-                    if (iconMessage == WmConst.WM_LBUTTONDBLCLK || iconMessage == WmConst.WM_LBUTTONUP)
+                    if (iconMessage == Win32Static.WM_LBUTTONDBLCLK || iconMessage == Win32Static.WM_LBUTTONUP)
                     {
                         BringToFront();
                         handled = true;
                     }
-                    else if (iconMessage == WmConst.WM_RBUTTONUP)
+                    else if (iconMessage == Win32Static.WM_RBUTTONUP)
                     {
                         ShowTrayContextMenu();
                         handled = true;
@@ -475,7 +475,7 @@ namespace TesQ.UI
                     // still run.
                     ServiceLocator.Queue.EndCurrentFocusSession(
                         reason: "AppClosed",
-                        pendingIdle: App.IdleDetector.EndSession());
+                        idleSeconds: App.IdleDetector.EndSession());
                 }
                 catch { /* 종료 시 예외는 무시 */ }
 
@@ -815,6 +815,18 @@ namespace TesQ.UI
                 }
             }
             catch (Exception ex) { ex.Ignore(); }
+        }
+
+        /// <summary>Depth-first search of the visual tree for the first descendant of type T.</summary>
+        private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T found) return found;
+                if (FindChild<T>(child) is T nested) return nested;
+            }
+            return null;
         }
 
         /// <summary>Issue 70: 저장소 본문(Tag)을 클립보드로 복사.</summary>

@@ -54,9 +54,9 @@ public static class ViewCaptureService
             CaptureModal(() => new AlarmListWindow(), dashboard, $"AlarmListWindow_{theme}", outputDir, log);
             CaptureModal(() => new AllTasksWindow(), dashboard, $"AllTasksWindow_{theme}", outputDir, log);
             CaptureModal(() => new WorkspaceWindow(), dashboard, $"WorkspaceWindow_{theme}", outputDir, log);
-            // toolTab: true is saved as "Concept", and false as "Command".
-            CaptureModal(() => { var w = new HelpWindow(); w.SelectTab(toolTab: true); return w; }, dashboard, $"HelpWindow_Concept_{theme}", outputDir, log);
-            CaptureModal(() => { var w = new HelpWindow(); w.SelectTab(toolTab: false); return w; }, dashboard, $"HelpWindow_Command_{theme}", outputDir, log);
+            // conceptTab: true is saved as "Concept", and false as "Command".
+            CaptureModal(() => { var w = new HelpWindow(); w.SelectTab(conceptTab: true); return w; }, dashboard, $"HelpWindow_Concept_{theme}", outputDir, log);
+            CaptureModal(() => { var w = new HelpWindow(); w.SelectTab(conceptTab: false); return w; }, dashboard, $"HelpWindow_Command_{theme}", outputDir, log);
             // The overlay is captured without an owner.
             CaptureModal(() => new FocusOverlayWindow(), null, $"FocusOverlayWindow_{theme}", outputDir, log);
 

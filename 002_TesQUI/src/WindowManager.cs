@@ -187,6 +187,8 @@ public static class WindowManager
         if (_instance is null) return;
         var w = new WorkspaceWindow { Owner = _instance };
         w.ShowDialog();
+        // A rename in the window shows on the dashboard.
+        _instance.ViewModel.CurrentWorkspaceName = Core.Workspaces.WorkspaceService.Load().Active.Name;
         _instance.RefreshQueue();
     }
 

@@ -19,7 +19,7 @@ public class AppSettings
     public bool ShowOverlayOnStartup { get; set; }
 
     // ── 테마 설정 ──
-    public string Theme { get; set; } = "Dark"; // "Dark" | "Light"
+    public string Theme { get; set; } = "Dark"; // "Dark" | "White"
 
     // ── 작업 흐름 설정 ──
     public bool BlockDoneIfChecklist { get; set; } = true;

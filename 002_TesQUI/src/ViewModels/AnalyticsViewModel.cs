@@ -518,7 +518,7 @@ public class AnalyticsViewModel : ViewModelBase
     private string _selectedReason = "";
     public string SelectedReason { get => _selectedReason; set { if (Set(ref _selectedReason, value)) ApplyFocusLogFilter(); } }
 
-    private FocusLogGroupMode _groupMode = FocusLogGroupMode.List;
+    private FocusLogGroupMode _groupMode = FocusLogGroupMode.None;
     public FocusLogGroupMode GroupMode { get => _groupMode; set { if (Set(ref _groupMode, value)) ApplyFocusLogFilter(); } }
 
     // 테이블
@@ -583,7 +583,7 @@ public class AnalyticsViewModel : ViewModelBase
         {
             var from = (FromDate ?? new DateTime(2000, 1, 1)).Date;
             var to   = (ToDate   ?? DateTime.Today).Date.AddDays(1);
-            var items = await Task.Run(() => _queue.GetFocusLogsWithContext(from, to, includeRunning: true), ct);
+            var items = await Task.Run(() => _queue.GetFocusLogsWithContext(from, to, includeOpenSession: true), ct);
 
             ct.ThrowIfCancellationRequested();
 

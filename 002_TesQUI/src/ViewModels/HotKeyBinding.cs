@@ -36,10 +36,10 @@ public class HotKeyBinding : ViewModelBase
     public static string BuildDisplayText(int mod, int vk)
     {
         var parts = new List<string>();
-        if ((mod & (int)HotKeyModifiers.MOD_WIN) != 0) parts.Add("Win");
-        if ((mod & (int)HotKeyModifiers.MOD_CONTROL) != 0) parts.Add("Ctrl");
-        if ((mod & (int)HotKeyModifiers.MOD_ALT) != 0) parts.Add("Alt");
-        if ((mod & (int)HotKeyModifiers.MOD_SHIFT) != 0) parts.Add("Shift");
+        if ((mod & Win32Static.MOD_WIN) != 0) parts.Add("Win");
+        if ((mod & Win32Static.MOD_CONTROL) != 0) parts.Add("Ctrl");
+        if ((mod & Win32Static.MOD_ALT) != 0) parts.Add("Alt");
+        if ((mod & Win32Static.MOD_SHIFT) != 0) parts.Add("Shift");
         var key = KeyInterop.KeyFromVirtualKey(vk);
         // A code with no WPF Key is shown as uppercase hex padded to two digits.
         parts.Add(key == Key.None ? $"0x{vk:X2}" : key.ToString());

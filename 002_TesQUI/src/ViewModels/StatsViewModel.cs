@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using TesQ.Core.Entities;
-using TesQ.Core.TextMatching;
-using TesQ.Data;
-using TesQ.UI.Services;
 
 namespace TesQ.UI.ViewModels;
 
