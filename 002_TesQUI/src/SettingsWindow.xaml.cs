@@ -24,6 +24,8 @@ public partial class SettingsWindow : BaseModalWindow
     {
         try
         {
+            // Saved here rather than through a Command binding, which WPF would run after Click.
+            ViewModel.SaveCommand.Execute(null);
             // Read before Close so the restart prompt appears after the dialog is gone.
             var restartRequired = ViewModel.ThemeChanged;
             Close();
@@ -47,7 +49,7 @@ public partial class SettingsWindow : BaseModalWindow
         // MainModule can be null. The app then shuts down without starting a new copy.
         var exe = Process.GetCurrentProcess().MainModule?.FileName;
         if (exe is not null)
-            Process.Start(exe);
+            Process.Start(exe, $"--relaunch-after-pid {Environment.ProcessId}");
         Application.Current.Shutdown();
     }
 
@@ -125,10 +127,11 @@ public partial class SettingsWindow : BaseModalWindow
             // is down.
             var winDown = (Win32Static.GetAsyncKeyState(0x5B) & 0x8000) != 0
                        || (Win32Static.GetAsyncKeyState(0x5C) & 0x8000) != 0;
-            // Bit values: Ctrl 1, Alt 2, Shift 4, Win 8. For example, Ctrl+Shift gives 5.
+            // Bit values as RegisterHotKey takes them: Alt 1, Ctrl 2, Shift 4, Win 8. For example,
+            // Ctrl+Shift gives 6.
             var mod = 0;
-            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))     mod |= 0x0002;
-            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) mod |= 0x0001;
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))     mod |= 0x0001;
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) mod |= 0x0002;
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))   mod |= 0x0004;
             if (winDown)                                          mod |= 0x0008;
 

@@ -29,7 +29,7 @@ public partial class SurveyWindow : BaseModalWindow
             // Malformed JSON throws and is swallowed. Checkboxes set before the failure keep their
             // values.
             using var doc = JsonDocument.Parse(json);
-            if (!doc.RootElement.TryGetProperty("response", out var response)) return;
+            if (!doc.RootElement.TryGetProperty("answers", out var response)) return;
             if (response.TryGetProperty("needs", out var needs))
             {
                 SetCheck(needs, "multi_device", MultiDeviceCheck);

@@ -891,7 +891,7 @@ public class QueueManager : IQueueService
             // 메모는 내용이 있을 때만 포함 (빈 메모 = 없음과 동일하게 취급)
             return db.TaskDetails
                 .Where(d => ids.Contains(d.TaskId) &&
-                    (d.Type != "Memo" || (d.Content != null && d.Content.Trim() != "")))
+                    (d.Type != "Memo" || (d.Content != null && d.Content.Trim(' ', '\t', '\r', '\n') != "")))
                 .Select(d => d.TaskId)
                 .Distinct()
                 .ToHashSet();
