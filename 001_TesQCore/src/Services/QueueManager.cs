@@ -694,6 +694,11 @@ public class QueueManager : IQueueService
                     .Where(t => t.Depth == 1 && t.ParentId == l1Id.Value && t.Status == "Active")
                     .OrderBy(t => t.Sequence).FirstOrDefault();
                 if (first != null) SetFocusedL2Id(first.Id);
+                else
+                {
+                    db.AppCodes.RemoveRange(db.AppCodes.Where(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == "CURRENT_L2"));
+                    db.SaveChanges();
+                }
             }
         }, "포커스를 초기화하는 중 오류가 발생했습니다.");
     }

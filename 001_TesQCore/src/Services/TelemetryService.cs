@@ -13,10 +13,10 @@ namespace TesQ.Core.Services;
 public static class TelemetryService
 {
     /// <summary>
-    /// The endpoint URL is fixed at compile time. Only the device id and the counts below leave the
+    /// The endpoint URL is fixed unless TESQ_TELEMETRY_URL is set. Only the device id and the counts below leave the
     /// machine.
     /// </summary>
-    private const string Endpoint = "https://telemetry.example/events";
+    private static readonly string Endpoint = Environment.GetEnvironmentVariable("TESQ_TELEMETRY_URL") ?? "https://telemetry.example/events";
     private static System.Threading.Timer? _timer;
     private static bool _enabled;
     private static string? _deviceId;

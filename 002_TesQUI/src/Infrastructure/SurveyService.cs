@@ -8,7 +8,7 @@ namespace TesQ.UI.Infrastructure;
 
 internal static class SurveyService
 {
-    private const string Endpoint = "https://app-service.example/survey";
+    private static readonly string Endpoint = Environment.GetEnvironmentVariable("TESQ_SURVEY_URL") ?? "https://app-service.example/survey";
 
     private static readonly HttpClient Http = new()
     {

@@ -11,7 +11,7 @@ internal record UpdateInfo(string Version, string DownloadUrl);
 
 internal static class UpdateService
 {
-    private const string VersionUrl = "https://app-service.example/version/latest";
+    private static readonly string VersionUrl = Environment.GetEnvironmentVariable("TESQ_UPDATE_URL") ?? "https://app-service.example/version/latest";
     private const string FallbackUrl = "https://github.com/example-user/TesQ/releases/latest";
 
     private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };

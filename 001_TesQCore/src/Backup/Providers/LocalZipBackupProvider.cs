@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using TesQ.Core.Infrastructure;
@@ -219,6 +220,7 @@ public class LocalZipBackupProvider : IBackupProvider
         // are untouched; yyyyMMdd_HHmmss sorts lexically in time order, e.g. 20240102_090000 after
         // 20240101_235959.
         var existing = Directory.GetFiles(dir, $"TesQ_{safeName}_*.zip")
+                                .Where(f => Regex.IsMatch(Path.GetFileName(f), $@"^TesQ_{Regex.Escape(safeName)}_\d{{8}}_\d{{6}}\.zip$"))
                                 .OrderByDescending(f => f)   // 이름이 날짜 기반이므로 정렬 가능
                                 .Skip(maxCount);
         foreach (var old in existing)
