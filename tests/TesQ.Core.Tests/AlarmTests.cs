@@ -7,12 +7,6 @@ public class AlarmTests : CoreTestBase
 {
     private static readonly DateTime Base = new(2024, 3, 10, 22, 0, 0);
 
-    private TaskNode Add(string title)
-    {
-        Queue.AddTask("#P #C " + title);
-        return Queue.GetActiveQueue().Single(t => t.Title == title);
-    }
-
     [Fact]
     public void ParsedInput_SetGetDelete_RoundTrips()
     {

@@ -7,12 +7,6 @@ namespace TesQ.Core.Tests;
 
 public class ChecklistTests : CoreTestBase
 {
-    private TaskNode Add(string title)
-    {
-        Queue.AddTask("#P #C " + title);
-        return Queue.GetActiveQueue().Single(t => t.Title == title);
-    }
-
     [Fact]
     public void AddToggleEditDelete_ChangesTheTaskChecklist()
     {

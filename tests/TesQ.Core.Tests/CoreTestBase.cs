@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using TesQ.Core.Backup;
 using TesQ.Core.Backup.Providers;
 using TesQ.Core.Data;
+using TesQ.Core.Entities;
 using TesQ.Core.Services;
 using TesQ.Core.Settings;
 
@@ -41,6 +42,13 @@ public abstract class CoreTestBase : IDisposable
         ServiceLocator.InitializeTemplate(new TemplateManager());
         ServiceLocator.InitializeUndo(new UndoService(() => new AppDbContext()));
         OpenWorkspace(DbPath);
+    }
+
+    /// <summary>Adds an action under #P #C through quick input and returns it.</summary>
+    protected TaskNode Add(string title)
+    {
+        Queue.AddTask("#P #C " + title);
+        return Queue.GetActiveQueue().Single(t => t.Title == title);
     }
 
     /// <summary>App.InitializeWorkspace for a database file.</summary>

@@ -4,12 +4,6 @@ namespace TesQ.Core.Tests;
 
 public class DetailTests : CoreTestBase
 {
-    private TaskNode Add(string title)
-    {
-        Queue.AddTask("#P #C " + title);
-        return Queue.GetActiveQueue().Single(t => t.Title == title);
-    }
-
     [Fact]
     public void MemoAndAttachments_AreStoredAndListedByTypeThenOrder()
     {

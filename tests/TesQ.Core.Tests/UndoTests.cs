@@ -9,12 +9,6 @@ public class UndoTests : CoreTestBase
 {
     private UndoService Undo => ServiceLocator.Undo!;
 
-    private TaskNode Add(string title)
-    {
-        Queue.AddTask("#P #C " + title);
-        return Queue.GetActiveQueue().Single(t => t.Title == title);
-    }
-
     private static TaskNode Load(Guid id)
     {
         using var db = new AppDbContext();
