@@ -27,13 +27,4 @@ internal static class FileHelper
         // Errors are swallowed, so a failed delete leaves the file in place without notice.
         try { File.Delete(filePath); } catch { }
     }
-
-    internal static void SafeDeleteWithSuffixes(string filePath, params string[] suffixes)
-    {
-        SafeDelete(filePath);
-        foreach (var suffix in suffixes)
-        {
-            SafeDelete(filePath + suffix);
-        }
-    }
 }
