@@ -50,6 +50,7 @@ public class AlarmTests : CoreTestBase
     [InlineData("음력 8월 15일 19:00", "2024-10-01 00:00", "2025-10-06 19:00")]
     [InlineData("음력 2월 1일 9시", "2023-01-01 00:00", "2023-02-20 09:00")]
     [InlineData("음력 3월 1일 9시", "2023-01-01 00:00", "2023-04-20 09:00")]
+    [InlineData("음력 12월 20일 9시", "2025-01-10 00:00", "2025-01-19 09:00")]
     public void Lunar_ConvertsToSolarAndRollsToNextYear(string input, string now, string expected)
     {
         Assert.Equal(DateTime.Parse(expected), NaturalTimeParser.Parse(input, DateTime.Parse(now)));

@@ -118,6 +118,28 @@ public class BackupTests : CoreTestBase
         Assert.True(File.Exists(other));
     }
 
+    [Fact]
+    public async Task Backup_TwiceInOneSecond_KeepsTheFirstZip()
+    {
+        var options = Options(Unregistered("업무"), BackupScope.Database);
+        while (DateTime.Now.Millisecond > 300) await Task.Delay(10);   // both runs fall in one second
+
+        var first = await Backup.RunBackupAsync(options);
+        await Assert.ThrowsAsync<IOException>(() => Backup.RunBackupAsync(options));
+
+        Assert.True((await Backup.InspectBackupAsync(first.FilePath)).HasDatabase);
+    }
+
+    [Fact]
+    public async Task Backup_Database_LeavesNoConnectionHoldingTheFile()
+    {
+        Queue.AddTask("보고서 작성");
+
+        await Backup.RunBackupAsync(Options(Unregistered("업무"), BackupScope.Database));
+
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget == DbPath);
+    }
+
     [Theory]
     [InlineData(" ", "local-zip")]
     [InlineData(null, "cloud")]

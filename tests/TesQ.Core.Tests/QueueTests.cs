@@ -27,6 +27,10 @@ public class QueueTests : CoreTestBase
         Assert.Equal(("STATS", 2, InsertMode.Front, "fix bug today"), (p.Command, p.TargetTier, p.InsertMode, p.Content));
         Assert.Equal(new[] { "#a", "#b" }, p.Tags);
 
+        var plain = TaskInputEngine.Parse("pay 3/4 of C# course to me@nowhere.kr");
+        Assert.Equal(("ADD", InsertMode.End, "pay 3/4 of C# course to me@nowhere.kr"), (plain.Command, plain.InsertMode, plain.Content));
+        Assert.Empty(plain.Tags);
+
         var blank = TaskInputEngine.Parse("   ");
         Assert.Equal(("ADD", null, InsertMode.End, ""), (blank.Command, blank.TargetTier, blank.InsertMode, blank.Content));
     }

@@ -88,19 +88,28 @@ public class WorkspaceTests : CoreTestBase
         Assert.Equal("시작하기", active.Name);
     }
 
-    [Theory]
-    [InlineData("{ not json")]
-    [InlineData("""{"Workspaces":[]}""")]
-    public void Load_CorruptOrEmptyRegistry_StartsAFreshWorkspace(string json)
+    [Fact]
+    public void Load_EmptyRegistry_StartsAFreshWorkspace()
     {
         var (_, first) = WorkspaceService.Load();
-        File.WriteAllText(RegistryPath, json);
+        File.WriteAllText(RegistryPath, """{"Workspaces":[]}""");
 
         var (registry, active) = WorkspaceService.Load();
 
         Assert.NotEqual(first.Id, active.Id);
         Assert.Equal(active.Id, Assert.Single(registry.Workspaces).Id);
         Assert.Equal(active.Id, WorkspaceService.Load().Active.Id);
+    }
+
+    [Fact]
+    public void Load_UnreadableRegistry_ThrowsAndKeepsTheFile()
+    {
+        var (registry, _) = WorkspaceService.Load();
+        WorkspaceService.Create(registry, "업무");
+        File.WriteAllText(RegistryPath, "{ not json");
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => WorkspaceService.Load());
+        Assert.Equal("{ not json", File.ReadAllText(RegistryPath));
     }
 
     [Theory]

@@ -25,9 +25,9 @@ public class AppDbContext : DbContext
             return;
 
         // Pooled connections are released first so the TRUNCATE checkpoint can shrink the WAL
-        // file.
+        // file; the checkpoint's own connection is unpooled, so it closes the file on dispose.
         SqliteConnection.ClearAllPools();
-        using var conn = new SqliteConnection($"Data Source={path}");
+        using var conn = new SqliteConnection($"Data Source={path};Pooling=False");
         conn.Open();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE)";

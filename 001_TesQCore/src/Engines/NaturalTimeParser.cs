@@ -56,32 +56,30 @@ public static class NaturalTimeParser
         // The combined hours-and-minutes pattern must run before the hours-only one, which would
         // not match "1시간 30분 후" anyway but keeps each form exact.
         if (matchDuration.Success)
-            return now.AddHours(int.Parse(matchDuration.Groups[1].Value))
-                      .AddMinutes(int.Parse(matchDuration.Groups[2].Value));
+            return TryAddDuration(now, matchDuration.Groups[1].Value, matchDuration.Groups[2].Value);
 
         var matchHoursOnly = Regex.Match(text, @"^(\d+)\s*시간\s*후$");
         if (matchHoursOnly.Success)
-            return now.AddHours(int.Parse(matchHoursOnly.Groups[1].Value));
+            return TryAddDuration(now, matchHoursOnly.Groups[1].Value, "0");
 
         var matchMinutesOnly = Regex.Match(text, @"^(\d+)\s*분\s*후$");
         if (matchMinutesOnly.Success)
-            return now.AddMinutes(int.Parse(matchMinutesOnly.Groups[1].Value));
+            return TryAddDuration(now, "0", matchMinutesOnly.Groups[1].Value);
 
         // 3. 단축 경과: "30m", "2h", "1h30m"
         var matchShortDuration = Regex.Match(text, @"^(\d+)h\s*(\d+)m$", RegexOptions.IgnoreCase);
         // Anchored patterns mean "1h30m" never reaches the "h" or "m" only branches; suffixes are
         // case-insensitive.
         if (matchShortDuration.Success)
-            return now.AddHours(int.Parse(matchShortDuration.Groups[1].Value))
-                      .AddMinutes(int.Parse(matchShortDuration.Groups[2].Value));
+            return TryAddDuration(now, matchShortDuration.Groups[1].Value, matchShortDuration.Groups[2].Value);
 
         var matchShortHours = Regex.Match(text, @"^(\d+)h$", RegexOptions.IgnoreCase);
         if (matchShortHours.Success)
-            return now.AddHours(int.Parse(matchShortHours.Groups[1].Value));
+            return TryAddDuration(now, matchShortHours.Groups[1].Value, "0");
 
         var matchShortMinutes = Regex.Match(text, @"^(\d+)m$", RegexOptions.IgnoreCase);
         if (matchShortMinutes.Success)
-            return now.AddMinutes(int.Parse(matchShortMinutes.Groups[1].Value));
+            return TryAddDuration(now, "0", matchShortMinutes.Groups[1].Value);
 
         // 4. 절대 + 자연어: "내일 오후 7시", "내일 7:30", "모레 오전 9시"
         var matchRelativeAmPm = Regex.Match(text, @"^(내일|모레)\s+(오전|오후)\s*(\d{1,2})시(\s*(\d{1,2})분)?$");
@@ -256,6 +254,13 @@ public static class NaturalTimeParser
         return hour == 12 ? 12 : hour + 12;
     }
 
+    /// <summary>now + 시간 + 분. int나 DateTime 범위를 넘는 값은 null.</summary>
+    private static DateTime? TryAddDuration(DateTime now, string hours, string minutes)
+    {
+        try { return now.AddHours(int.Parse(hours)).AddMinutes(int.Parse(minutes)); }
+        catch (Exception e) when (e is OverflowException or ArgumentOutOfRangeException) { return null; }
+    }
+
     private static DateTime? TryBuildDate(int year, int month, int day, int hour, int minute)
     {
         try
@@ -327,8 +332,10 @@ public static class NaturalTimeParser
     /// <summary>명시 음력 날짜 + 스마트 보정 (baseTime 이전이면 내년)</summary>
     private static DateTime? ResolveSmartLunar(int lunarMonth, int lunarDay, int hour, int minute, DateTime baseTime)
     {
-        // 올해 시도
-        var solar = LunarToSolar(baseTime.Year, lunarMonth, lunarDay);
+        // 올해 시도 — 음력 연도 기준 (설 전의 1월은 아직 전년도 음력)
+        int lunarYear = baseTime < _lunarCal.MinSupportedDateTime || baseTime > _lunarCal.MaxSupportedDateTime
+            ? baseTime.Year : _lunarCal.GetYear(baseTime);
+        var solar = LunarToSolar(lunarYear, lunarMonth, lunarDay);
         // This year's date counts only if it is strictly after baseTime; otherwise the same lunar
         // date next year is used.
         if (solar.HasValue)
@@ -338,7 +345,7 @@ public static class NaturalTimeParser
         }
 
         // 내년 시도
-        solar = LunarToSolar(baseTime.Year + 1, lunarMonth, lunarDay);
+        solar = LunarToSolar(lunarYear + 1, lunarMonth, lunarDay);
         // Next year's result is returned without a future check; a null here means the date is
         // invalid or outside the calendar range.
         if (solar.HasValue)

@@ -22,8 +22,8 @@ public class ParsedCommand
 /// </summary>
 public static class TaskInputEngine
 {
-    // 명령어 '/xxx', 태그 '#xxx', 레벨 '!1', 트리거 '@next', '@now'
-    private static readonly Regex TokenRegex = new(@"@next|@now|/\w+|#\S+|!\S+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // 명령어 '/xxx', 태그 '#xxx', 레벨 '!1', 트리거 '@next', '@now' — 단어의 시작에서만 ("3/4", "C#", "a@now.kr"은 본문)
+    private static readonly Regex TokenRegex = new(@"(?<!\S)(?:@next\b|@now\b|/\w+|#\S+|!\S+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static ParsedCommand Parse(string input)
     {

@@ -32,9 +32,9 @@ public static class TelemetryService
         _timer?.Dispose();
         _timer = null;
         if (!_enabled || string.IsNullOrEmpty(_deviceId)) return;
-        // 24시간마다
+        // 1시간마다 확인 (전송은 24시간에 한 번)
         _timer = new System.Threading.Timer(_ => _ = TrySendAsync(),
-            null, TimeSpan.FromHours(24), TimeSpan.FromHours(24));
+            null, TimeSpan.FromHours(1), TimeSpan.FromHours(1));
     }
 
     /// <summary>
@@ -52,13 +52,13 @@ public static class TelemetryService
         else if (_timer is null && !string.IsNullOrEmpty(_deviceId))
         {
             _timer = new System.Threading.Timer(_ => _ = TrySendAsync(),
-                null, TimeSpan.FromHours(24), TimeSpan.FromHours(24));
+                null, TimeSpan.FromHours(1), TimeSpan.FromHours(1));
         }
     }
 
     /// <summary>
     /// Every failure is swallowed, so a network or database error never reaches the timer thread.
-    /// The timer fires every 24 hours, and the saved LastTelemetrySentAt keeps the send to at most
+    /// The timer checks every hour, and the saved LastTelemetrySentAt keeps the send to at most
     /// once per 24 hours, even across restarts.
     /// </summary>
     public static async Task TrySendAsync()

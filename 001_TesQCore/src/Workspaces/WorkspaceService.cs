@@ -22,8 +22,8 @@ public static class WorkspaceService
     /// <summary>등록부를 로드한다. 없으면 기존 단일 DB에서 마이그레이션하거나 기본 워크스페이스를 생성한다.</summary>
     public static (WorkspaceRegistry Registry, WorkspaceInfo Active) Load()
     {
-        // Any read or parse failure falls through to MigrateOrCreateDefault, the same path as a
-        // missing file.
+        // A read or parse failure of an existing registry is thrown, so it is reported and the file
+        // is not overwritten; only a missing file falls through to MigrateOrCreateDefault.
         try
         {
             if (File.Exists(_registryPath))
@@ -40,7 +40,7 @@ public static class WorkspaceService
                 }
             }
         }
-        catch { /* 손상 시 마이그레이션으로 복구 */ }
+        catch when (!File.Exists(_registryPath)) { /* 읽는 사이 사라진 경우만 마이그레이션 */ }
 
         return MigrateOrCreateDefault();
     }
@@ -116,8 +116,8 @@ public static class WorkspaceService
     /// <summary>기존 단일 DB(TesQ.db) → Default 워크스페이스로 이전. DB가 없으면 튜토리얼 워크스페이스 생성.</summary>
     private static (WorkspaceRegistry Registry, WorkspaceInfo Active) MigrateOrCreateDefault()
     {
-        // Runs whenever the registry is missing, unreadable or empty, so a user with several
-        // workspaces who loses workspaces.json gets a brand-new workspace here.
+        // Runs whenever the registry is missing or empty, so a user with several workspaces who
+        // loses workspaces.json gets a brand-new workspace here.
         var registry = new WorkspaceRegistry();
         var exeDir = AppDomain.CurrentDomain.BaseDirectory;
         var oldDbPath = Path.Combine(exeDir, "TesQ.db");

@@ -26,16 +26,18 @@ public class LocalZipBackupProvider : IBackupProvider
 
         string safeName = SanitizeFileName(options.WorkspaceName);
         // Second-resolution local time; two backups in the same second produce the same name, and
-        // opening it in Create mode fails.
+        // opening it in Create mode fails, leaving the earlier zip in place.
         string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
         string zipFileName = $"TesQ_{safeName}_{timestamp}.zip";
         string zipPath = Path.Combine(options.DestinationPath, zipFileName);
 
+        bool created = false;
         try
         {
             // The archive is disposed at the end of the try, before retention and FileInfo, so the
             // length read below is the final size.
             using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+            created = true;
 
             // 1) 메타데이터 (워크스페이스 ID/이름 보존 — 복원 시 정확한 워크스페이스 매핑 용도)
             var metaJson = JsonSerializer.Serialize(new BackupMeta
@@ -78,8 +80,8 @@ public class LocalZipBackupProvider : IBackupProvider
         catch
         {
             // A cancelled or failed run leaves no partial zip that retention or restore could
-            // later pick up.
-            FileHelper.SafeDelete(zipPath);   // 부분적으로 생성된 zip 정리
+            // later pick up; a zip this run could not create belongs to another run and stays.
+            if (created) FileHelper.SafeDelete(zipPath);   // 부분적으로 생성된 zip 정리
             throw;
         }
 
