@@ -128,11 +128,11 @@ public partial class App : Application
             return;
         }
 
+        // Set before the consent dialog, which is then the only window, so closing it doesn't end the
+        // process. From here, closing windows never ends the process; only Shutdown does.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         InitializeTelemetry();
 
-        // Set after the consent dialog. From here, closing windows never ends the process; only
-        // Shutdown does.
-        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         var dashboard = new DashboardWindow();
         dashboard.Show();
     }

@@ -362,11 +362,13 @@ public partial class QuickInputControl : UserControl
 
     private void SelectSuggestion(DropdownItem item)
     {
-        var text = GetTextToCaret();
+        // The /alarm preview holds the whole command, so it replaces the whole input.
+        bool wholeInput = item.Value.StartsWith("/alarm ");
         var inputText = GetInputText();
-        var token = GetCurrentToken(text);
-        // Only the token before the caret is replaced. Text after the caret loses its leading
-        // whitespace and is joined after exactly one space.
+        var text = wholeInput ? inputText : GetTextToCaret();
+        var token = wholeInput ? text : GetCurrentToken(text);
+        // Otherwise only the token before the caret is replaced. Text after the caret loses its
+        // leading whitespace and is joined after exactly one space.
         var tokenStart = text.Length - token.Length;
 
         var rest = inputText.Length > text.Length  // 후보 이후 텍스트 (있으면 공백 시작으로 정리)
@@ -421,6 +423,8 @@ public partial class QuickInputControl : UserControl
             // CRLF is replaced before LF and CR, so one line break becomes one space, not two.
             var text = Clipboard.GetText(TextDataFormat.UnicodeText)
                 .Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
+            // Selected text is removed first, so the paste replaces it.
+            if (!InputRichTextBox.Selection.IsEmpty) InputRichTextBox.Selection.Text = "";
             InputRichTextBox.CaretPosition.InsertTextInRun(text);
         }
         // Handled even when the clipboard holds no text, so a non-text paste inserts nothing.

@@ -67,7 +67,10 @@ public partial class SurveyWindow : BaseModalWindow
         !string.IsNullOrWhiteSpace(ContextTextBox.Text) ||
         !string.IsNullOrWhiteSpace(ShortFeedbackBox.Text);
 
-    private void RefreshSubmitState() => SubmitButton.IsEnabled = HasAnyInput();
+    private bool _isSubmitting;
+
+    // The button stays locked while a submission is under way.
+    private void RefreshSubmitState() => SubmitButton.IsEnabled = !_isSubmitting && HasAnyInput();
 
     private void Input_Changed(object sender, RoutedEventArgs e)
     {
@@ -88,6 +91,7 @@ public partial class SurveyWindow : BaseModalWindow
             }
 
             // 버튼 잠금으로 중복 제출 방지
+            _isSubmitting = true;
             SubmitButton.IsEnabled = false;
             SubmitButton.Content = "보내는 중";
             StatusText.Text = "의견을 저장하고 있습니다...";
@@ -118,6 +122,7 @@ public partial class SurveyWindow : BaseModalWindow
             StatusText.Text = "저장하지 못했습니다. 잠시 후 다시 시도해주세요.";
             SubmitButton.Content = "보내기";
             // After a failure the button is enabled again only if some input remains.
+            _isSubmitting = false;
             RefreshSubmitState();
         }
     }

@@ -1323,7 +1323,8 @@ namespace TesQ.UI
                     AppDbContext.CurrentDbDirectory, "attachments",
                     ViewModel.TaskId.ToString("N"));
                 Directory.CreateDirectory(attachmentDir);
-                string fileName = $"clipboard_{DateTime.Now:yyyyMMddHHmmss}.png";
+                // A second paste in the same second gets its own name instead of overwriting.
+                string fileName = BuildUniqueAttachmentPath($"clipboard_{DateTime.Now:yyyyMMddHHmmss}.png").FileName;
                 string destPath = Path.Combine(attachmentDir, fileName);
                 using var stream = new FileStream(destPath, FileMode.Create);
                 var encoder = new PngBitmapEncoder();

@@ -63,7 +63,9 @@ public partial class UpdateToastWindow : Window
         var workArea = SystemParameters.WorkArea;
         // Uses the primary display's work area with a 12 DIP margin. For example, right 1920 and
         // width 360 give Left 1548. ActualWidth is 0 before layout, so this waits for
-        // ContentRendered and runs again after each content change.
+        // ContentRendered and runs again after each content change, laying out first so the size
+        // is the new content's.
+        UpdateLayout();
         Left = workArea.Right - ActualWidth - 12;
         Top  = workArea.Bottom - ActualHeight - 12;
     }

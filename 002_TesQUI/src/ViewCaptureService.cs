@@ -99,9 +99,10 @@ public static class ViewCaptureService
     private static void CaptureModal(Func<Window> factory, Window? owner, string name,
         string outputDir, List<string> log)
     {
+        Window? window = null;
         try
         {
-            var window = factory();
+            window = factory();
             // The owner is set before Show. WPF rejects an owner change once the window is shown.
             if (owner != null) { window.Owner = owner; }
             window.WindowStartupLocation = WindowStartupLocation.Manual;
@@ -116,6 +117,8 @@ public static class ViewCaptureService
         }
         catch (Exception ex)
         {
+            // A window shown before the failure is closed too, so it doesn't stay open off screen.
+            window?.Close();
             log.Add($"[ERROR] {name}: {ex.Message}");
         }
     }

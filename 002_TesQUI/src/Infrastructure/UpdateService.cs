@@ -106,7 +106,8 @@ internal static class UpdateService
             var backupExe = currentExe + ".old";
             if (File.Exists(backupExe)) File.Delete(backupExe);
             File.Move(currentExe, backupExe); // 실행 중 파일은 이름 변경 가능
-            File.Copy(extractedExe, currentExe, overwrite: false);
+            try { File.Copy(extractedExe, currentExe, overwrite: false); }
+            catch { File.Move(backupExe, currentExe); throw; } // 복사 실패 시 기존 exe 되돌림
 
             progress.Report(1.0);
             return true;

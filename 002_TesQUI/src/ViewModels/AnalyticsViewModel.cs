@@ -79,8 +79,8 @@ public class AnalyticsViewModel : ViewModelBase
     {
         var today = DateTime.Today;
         // Fields are set directly and OnPeriodChanged runs once, so one load starts instead of one
-        // per setter. "7d" spans 7 days including today, while "30d" spans 31. An unknown tag
-        // changes nothing.
+        // per setter. "7d" spans 7 days including today, and "30d" 30. An unknown tag changes
+        // nothing.
         switch (tag)
         {
             case "Today":
@@ -88,7 +88,7 @@ public class AnalyticsViewModel : ViewModelBase
             case "7d":
                 _fromDate = today.AddDays(-6); _toDate = today; _isAllPeriod = false; break;
             case "30d":
-                _fromDate = today.AddDays(-30); _toDate = today; _isAllPeriod = false; break;
+                _fromDate = today.AddDays(-29); _toDate = today; _isAllPeriod = false; break;
             case "3m":
                 _fromDate = today.AddMonths(-3); _toDate = today; _isAllPeriod = false; break;
             case "All":

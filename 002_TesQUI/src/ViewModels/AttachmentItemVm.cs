@@ -81,10 +81,11 @@ public class AttachmentItemVm : INotifyPropertyChanged
         Content   = newContent;
         Label     = newLabel;
         IsEditing = false;
-        // Display and SubText are computed from Content and Label, so they must be raised after
-        // both change.
+        // Display, SubText and Ext are computed from Content and Label, so they must be raised
+        // after both change.
         Raise(nameof(Display));
         Raise(nameof(SubText));
+        Raise(nameof(Ext));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

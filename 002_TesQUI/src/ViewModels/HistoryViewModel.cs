@@ -112,6 +112,8 @@ public class HistoryViewModel : ViewModelBase
             L1FilterItems.Add("전체");
             foreach (var t in _allItems.Select(i => i.L1Title).Distinct().OrderBy(x => x))
                 L1FilterItems.Add(t);
+            // The filters follow the selections, which go back to "전체" here.
+            _l1Filter = _l2Filter = null;
             SelectedL1 = "전체";
             PopulateL2Filter(null);
         }

@@ -510,6 +510,8 @@ public class TaskDetailViewModel : ViewModelBase
     {
         try
         {
+            // A memo edit still waiting for the debounce is saved first, so loading doesn't drop it.
+            FlushMemoIfDirty();
             var all = _queue.GetAttachments(_taskId);
 
             var memoDetail = all.FirstOrDefault(d => d.Type == "Memo");
