@@ -122,7 +122,7 @@ public class BackupTests : CoreTestBase
     public async Task Backup_TwiceInOneSecond_KeepsTheFirstZip()
     {
         var options = Options(Unregistered("업무"), BackupScope.Database);
-        while (DateTime.Now.Millisecond > 300) await Task.Delay(10);   // both runs fall in one second
+        while (DateTime.Now.Millisecond > 100) await Task.Delay(5);   // both runs fall in one second
 
         var first = await Backup.RunBackupAsync(options);
         await Assert.ThrowsAsync<IOException>(() => Backup.RunBackupAsync(options));
