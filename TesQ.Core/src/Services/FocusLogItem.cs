@@ -1,4 +1,5 @@
 using System;
+using TesQ.Core.Constants;
 using TesQ.Core.Entities;
 
 namespace TesQ.Core.Services;
@@ -10,14 +11,14 @@ public class FocusLogItem
     /// Non-nullable but never initialised, so it is null until it is assigned.
     /// </summary>
     public TaskFocusLog Log { get; set; }
-    public System.Guid? L1Id { get; set; }
-    public System.Guid? L2Id { get; set; }
+    public Guid? L1Id { get; set; }
+    public Guid? L2Id { get; set; }
     public string TaskTitle { get; set; } = "";
     /// <summary>
     /// Fallback titles shown while the source L1 and L2 are not filled in.
     /// </summary>
-    public string L1Title { get; set; } = "#Inbox";
-    public string L2Title { get; set; } = "#General";
+    public string L1Title { get; set; } = TaskDefaults.DefaultL1Tag;
+    public string L2Title { get; set; } = TaskDefaults.DefaultL2Tag;
     public bool IsRunning { get; set; }
     /// <summary>
     /// Nullable so a missing duration stays separate from a zero length.

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using TesQ.Core.Constants;
 using TesQ.Core.Data;
 using TesQ.Core.Entities;
 using TesQ.Core.Engines;
@@ -65,7 +66,7 @@ public class QueueManager : IQueueService
             if (cmd.Tags.Count >= 1)
             {
                 l1Node = GetOrCreateNode(db, null, cmd.Tags[0], 0);
-                l2Node = GetOrCreateNode(db, l1Node.Id, cmd.Tags.ElementAtOrDefault(1) ?? "#General", 1);
+                l2Node = GetOrCreateNode(db, l1Node.Id, cmd.Tags.ElementAtOrDefault(1) ?? TaskDefaults.DefaultL2Tag, 1);
             }
             else
             {
@@ -74,10 +75,10 @@ public class QueueManager : IQueueService
                 // The focused category is taken as is and is not checked to belong to the focused
                 // project. The new task can therefore end up under a different project than the
                 // one the focus shows.
-                l1Node = focusedL1 is Guid f1 ? db.Tasks.Find(f1) ?? GetOrCreateNode(db, null, "#Inbox", 0)
-                                              : GetOrCreateNode(db, null, "#Inbox", 0);
-                l2Node = focusedL2 is Guid f2 ? db.Tasks.Find(f2) ?? GetOrCreateNode(db, l1Node.Id, "#General", 1)
-                                              : GetOrCreateNode(db, l1Node.Id, "#General", 1);
+                l1Node = focusedL1 is Guid f1 ? db.Tasks.Find(f1) ?? GetOrCreateNode(db, null, TaskDefaults.DefaultL1Tag, 0)
+                                              : GetOrCreateNode(db, null, TaskDefaults.DefaultL1Tag, 0);
+                l2Node = focusedL2 is Guid f2 ? db.Tasks.Find(f2) ?? GetOrCreateNode(db, l1Node.Id, TaskDefaults.DefaultL2Tag, 1)
+                                              : GetOrCreateNode(db, l1Node.Id, TaskDefaults.DefaultL2Tag, 1);
                 if (l1Node.Status != "Active") { l1Node.Status = "Active"; l1Node.UpdatedAt = DateTime.Now; }
                 if (l2Node.Status != "Active") { l2Node.Status = "Active"; l2Node.UpdatedAt = DateTime.Now; }
                 db.SaveChanges();
@@ -137,8 +138,8 @@ public class QueueManager : IQueueService
                     Task    = t,
                     L1Id    = l1?.Id,
                     L2Id    = l2?.Id,
-                    L2Title = l2?.Title ?? "#General",
-                    L1Title = l1?.Title ?? "#Inbox"
+                    L2Title = l2?.Title ?? TaskDefaults.DefaultL2Tag,
+                    L1Title = l1?.Title ?? TaskDefaults.DefaultL1Tag
                 };
             }).ToList();
         }, "이력을 불러오는 중 오류가 발생했습니다.");
@@ -204,8 +205,8 @@ public class QueueManager : IQueueService
                         Task    = t,
                         L1Id    = l1.Id,
                         L2Id    = l2.Id,
-                        L2Title = l2?.Title ?? "#General",
-                        L1Title = l1?.Title ?? "#Inbox"
+                        L2Title = l2?.Title ?? TaskDefaults.DefaultL2Tag,
+                        L1Title = l1?.Title ?? TaskDefaults.DefaultL1Tag
                     };
                 })
                 .Where(x => x != null)
@@ -514,7 +515,7 @@ public class QueueManager : IQueueService
         return ExecuteDbOperation(() =>
         {
             using var db = _dbFactory();
-            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == "CURRENT_L1");
+            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == DivFocus && c.CodeKey1 == KeyCurrentL1);
             return code?.CodeVal1 != null && Guid.TryParse(code.CodeVal1, out var id) ? id : (Guid?)null;
         }, "포커스 정보를 불러오는 중 오류가 발생했습니다.");
     }
@@ -525,16 +526,16 @@ public class QueueManager : IQueueService
         {
             using var db = _dbFactory();
 
-            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == "CURRENT_L1");
+            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == DivFocus && c.CodeKey1 == KeyCurrentL1);
             if (code == null)
-                db.AppCodes.Add(new AppCode { CodeDiv = "FOCUS", CodeKey1 = "CURRENT_L1", CodeVal1 = l1Id.ToString() });
+                db.AppCodes.Add(new AppCode { CodeDiv = DivFocus, CodeKey1 = KeyCurrentL1, CodeVal1 = l1Id.ToString() });
             else
                 code.CodeVal1 = l1Id.ToString();
             db.SaveChanges();
 
             // L1 변경 시 해당 L1에서 마지막으로 사용한 L2 복원, 없으면 첫 번째 L2
             var perL1Key = $"L2_FOR_{l1Id}";
-            var savedL2 = db.AppCodes.FirstOrDefault(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == perL1Key);
+            var savedL2 = db.AppCodes.FirstOrDefault(c => c.CodeDiv == DivFocus && c.CodeKey1 == perL1Key);
             if (savedL2?.CodeVal1 != null && Guid.TryParse(savedL2.CodeVal1, out var savedL2Id))
             {
                 var exists = db.Tasks.Any(t => t.Id == savedL2Id && t.Depth == 1 && t.ParentId == l1Id && t.Status == "Active");
@@ -637,7 +638,7 @@ public class QueueManager : IQueueService
         return ExecuteDbOperation(() =>
         {
             using var db = _dbFactory();
-            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == "CURRENT_L2");
+            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == DivFocus && c.CodeKey1 == KeyCurrentL2);
             return code?.CodeVal1 != null && Guid.TryParse(code.CodeVal1, out var id) ? id : (Guid?)null;
         }, "포커스 정보를 불러오는 중 오류가 발생했습니다.");
     }
@@ -647,9 +648,9 @@ public class QueueManager : IQueueService
         ExecuteDbOperation(() =>
         {
             using var db = _dbFactory();
-            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == "CURRENT_L2");
+            var code = db.AppCodes.FirstOrDefault(c => c.CodeDiv == DivFocus && c.CodeKey1 == KeyCurrentL2);
             if (code == null)
-                db.AppCodes.Add(new AppCode { CodeDiv = "FOCUS", CodeKey1 = "CURRENT_L2", CodeVal1 = l2Id.ToString() });
+                db.AppCodes.Add(new AppCode { CodeDiv = DivFocus, CodeKey1 = KeyCurrentL2, CodeVal1 = l2Id.ToString() });
             else
                 code.CodeVal1 = l2Id.ToString();
 
@@ -658,9 +659,9 @@ public class QueueManager : IQueueService
             if (l1Id.HasValue)
             {
                 var perL1Key = $"L2_FOR_{l1Id.Value}";
-                var perL1 = db.AppCodes.FirstOrDefault(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == perL1Key);
+                var perL1 = db.AppCodes.FirstOrDefault(c => c.CodeDiv == DivFocus && c.CodeKey1 == perL1Key);
                 if (perL1 == null)
-                    db.AppCodes.Add(new AppCode { CodeDiv = "FOCUS", CodeKey1 = perL1Key, CodeVal1 = l2Id.ToString() });
+                    db.AppCodes.Add(new AppCode { CodeDiv = DivFocus, CodeKey1 = perL1Key, CodeVal1 = l2Id.ToString() });
                 else
                     perL1.CodeVal1 = l2Id.ToString();
             }
@@ -696,7 +697,7 @@ public class QueueManager : IQueueService
                 if (first != null) SetFocusedL2Id(first.Id);
                 else
                 {
-                    db.AppCodes.RemoveRange(db.AppCodes.Where(c => c.CodeDiv == "FOCUS" && c.CodeKey1 == "CURRENT_L2"));
+                    db.AppCodes.RemoveRange(db.AppCodes.Where(c => c.CodeDiv == DivFocus && c.CodeKey1 == KeyCurrentL2));
                     db.SaveChanges();
                 }
             }
@@ -781,11 +782,11 @@ public class QueueManager : IQueueService
             using var db = _dbFactory();
 
             // Active L2마다 그 아래 Active L3 재정규화
-            foreach (var l2Groupid in db.Tasks.Where(t => t.Depth == 1 && t.Status == "Active")
+            foreach (var l2Id in db.Tasks.Where(t => t.Depth == 1 && t.Status == "Active")
                                                .Select(t => t.Id).ToList())
             {
                 var children = db.Tasks
-                    .Where(t => t.Depth == 2 && t.ParentId == l2Groupid && t.Status == "Active")
+                    .Where(t => t.Depth == 2 && t.ParentId == l2Id && t.Status == "Active")
                     .OrderBy(t => t.Sequence)
                     .ToList();
                 // Rewrites active children of each active category as 50000, 100000, 150000 and so
@@ -1239,15 +1240,15 @@ public class QueueManager : IQueueService
             {
                 // Logs whose task is no longer found still appear, under a placeholder title with
                 // the default project and category names.
-                var l3 = l3Map.TryGetValue(f.TaskId, out var n) ? n : null;
-                var l2 = l3?.ParentId != null && l2Map.TryGetValue(l3.ParentId.Value, out var m) ? m : null;
-                var l1 = l2?.ParentId != null && l1Map.TryGetValue(l2.ParentId.Value, out var k) ? k : null;
+                var l3 = l3Map.TryGetValue(f.TaskId, out var l3Node) ? l3Node : null;
+                var l2 = l3?.ParentId != null && l2Map.TryGetValue(l3.ParentId.Value, out var l2Node) ? l2Node : null;
+                var l1 = l2?.ParentId != null && l1Map.TryGetValue(l2.ParentId.Value, out var l1Node) ? l1Node : null;
                 return new FocusLogItem
                 {
                     Log        = f,
                     TaskTitle  = l3?.Title ?? "(삭제된 작업)",
-                    L1Title    = l1?.Title ?? "#Inbox",
-                    L2Title    = l2?.Title ?? "#General",
+                    L1Title    = l1?.Title ?? TaskDefaults.DefaultL1Tag,
+                    L2Title    = l2?.Title ?? TaskDefaults.DefaultL2Tag,
                     L1Id       = l1?.Id,
                     L2Id       = l2?.Id,
                     IsRunning  = f.FocusEnd == null,

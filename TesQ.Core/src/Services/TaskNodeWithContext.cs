@@ -1,4 +1,5 @@
 using System;
+using TesQ.Core.Constants;
 using TesQ.Core.Entities;
 
 namespace TesQ.Core.Services;
@@ -10,11 +11,11 @@ public class TaskNodeWithContext
     /// Non-nullable but never initialised, so it is null until it is assigned.
     /// </summary>
     public TaskNode Task { get; set; }
-    public System.Guid? L1Id { get; set; }
-    public System.Guid? L2Id { get; set; }
+    public Guid? L1Id { get; set; }
+    public Guid? L2Id { get; set; }
     /// <summary>
     /// Placeholder titles used when no source project or category is set.
     /// </summary>
-    public string L1Title { get; set; } = "#Inbox";
-    public string L2Title { get; set; } = "#General";
+    public string L1Title { get; set; } = TaskDefaults.DefaultL1Tag;
+    public string L2Title { get; set; } = TaskDefaults.DefaultL2Tag;
 }
