@@ -104,7 +104,7 @@ public class AppDbContext : DbContext
         modelBuilder.Entity<TaskFocusLog>()
             .HasIndex(f => f.FocusStart);
 
-        // Task 기획 시스템 Phase 3: 알람
+        // 알람
         modelBuilder.Entity<TaskAlarm>()
             .HasIndex(a => a.TaskId);
         modelBuilder.Entity<TaskAlarm>()
@@ -115,7 +115,7 @@ public class AppDbContext : DbContext
             .HasForeignKey(a => a.TaskId)
             .OnDelete(DeleteBehavior.Cascade);
 
-        // Task 기획 시스템 Phase 3: 체크리스트
+        // 체크리스트
         modelBuilder.Entity<ChecklistItem>()
             .HasIndex(c => c.TaskId);
         modelBuilder.Entity<ChecklistItem>()

@@ -94,7 +94,7 @@ public static class TelemetryService
             int workspaceCount;
             // If the workspace list can't be loaded, one workspace is reported rather than
             // dropping the whole summary.
-            try { workspaceCount = WorkspaceService.Load().Item1.Workspaces.Count; }
+            try { workspaceCount = WorkspaceService.Load().Registry.Workspaces.Count; }
             catch { workspaceCount = 1; }
 
             var payload = new

@@ -93,9 +93,9 @@ public class UndoService
                         if (task == null) return false;
                         // Casts must match the types stored by the For* helpers: string, long and
                         // DateTime.
-                        task.Status = (string)record.OldValues!["Status"]!;
-                        task.Sequence = (long)record.OldValues!["Sequence"]!;
-                        task.UpdatedAt = (DateTime)record.OldValues!["UpdatedAt"]!;
+                        task.Status = (string)record.OldValues["Status"];
+                        task.Sequence = (long)record.OldValues["Sequence"];
+                        task.UpdatedAt = (DateTime)record.OldValues["UpdatedAt"];
 
                         // 부모/조부모 Blocked 복원
                         if (task.Depth == 2 && task.ParentId.HasValue)
@@ -141,8 +141,8 @@ public class UndoService
                         if (task == null) return false;
                         // The stored Sequence value is not read; the task is placed ahead of its
                         // active siblings instead.
-                        task.DeferCount = (int)record.OldValues!["DeferCount"]!;
-                        task.Tier = (int)record.OldValues!["Tier"]!;
+                        task.DeferCount = (int)record.OldValues["DeferCount"];
+                        task.Tier = (int)record.OldValues["Tier"];
 
                         // 하단 배치 → 상단으로
                         var minSeq = db.Tasks
@@ -163,8 +163,8 @@ public class UndoService
                     {
                         // Items is cast back to the same List<ChecklistSnapshot> given to
                         // ForClearChecklist, so that list must not be changed after pushing.
-                        var taskId = (Guid)record.OldValues!["TaskId"]!;
-                        var items = (List<ChecklistSnapshot>)record.OldValues!["Items"]!;
+                        var taskId = (Guid)record.OldValues["TaskId"];
+                        var items = (List<ChecklistSnapshot>)record.OldValues["Items"];
 
                         // 현재 체크리스트 전부 삭제
                         var existing = db.ChecklistItems
@@ -194,8 +194,8 @@ public class UndoService
 
                 case UndoActionType.ToggleChecklistItem:
                     {
-                        var itemId = (Guid)record.OldValues!["ItemId"]!;
-                        var oldChecked = (bool)record.OldValues!["IsChecked"]!;
+                        var itemId = (Guid)record.OldValues["ItemId"];
+                        var oldChecked = (bool)record.OldValues["IsChecked"];
                         var item = db.ChecklistItems.Find(itemId);
                         if (item == null) return false;
                         item.IsChecked = oldChecked;

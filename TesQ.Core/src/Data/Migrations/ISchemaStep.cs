@@ -16,7 +16,7 @@ public interface ISchemaStep
 
     /// <summary>
     /// 스텝 로직을 실행한다.
-    /// 호출자(SchemaDispatcher)가 이미 트랜잭션·커넥션을 소유하고 있으므로
+    /// 호출자(SchemaMigrator)가 이미 트랜잭션·커넥션을 소유하고 있으므로
     /// Apply 내부에서는 transaction.Commit() / Dispose()를 호출하지 않는다.
     /// SQLite DDL(CREATE TABLE, ALTER TABLE, DROP TABLE)은 실행 즉시 커밋되므로
     /// 롤백 신뢰성이 없다. 고도의 보안이 필요할 경우 백업 파일 전체 교체 전략 우선.
