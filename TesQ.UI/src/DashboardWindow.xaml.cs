@@ -48,11 +48,11 @@ namespace TesQ.UI
             DataContext = ViewModel;
             WindowManager.SetInstance(this);
             QuickInput.CommandExecuted += OnCommandExecuted;
-            QuickInput.AlarmStatusRaised += msg => FlashFooter(msg, FlashType.Success); // Issue 312
+            QuickInput.AlarmStatusRaised += msg => FlashFooter(msg, FlashType.Success);
             ViewModel.StatusFlash += msg => FlashFooter(msg, FlashType.Error);
 
             // UndoFlash: 삭제/초기화 시 0.8초 유예 중 되돌리기 토스트
-            // Issue 297: 삭제와 완료 되돌리기 모두 undoBtn 표시 (CommandFeedback과 혼동)
+            // 삭제와 완료 되돌리기 모두 undoBtn 표시 (CommandFeedback과 혼동)
             ViewModel.UndoFlash += msg => FlashFooter(msg, FlashType.Undo, () => ExecuteUndo());
 
             // UndoService.UndoExecuted 이벤트 구독 (OverlayWindow와 중복, 대시보드에서도 처리)
@@ -67,7 +67,7 @@ namespace TesQ.UI
                 };
             }
 
-            // Issue 296: 저장된 workspace 이름을 초기값으로 설정 (ViewModel 기본값 "Alpha" 덮어씀)
+            // 저장된 workspace 이름을 초기값으로 설정 (ViewModel 기본값 "Alpha" 덮어씀)
             var (_, wsInfo) = WorkspaceService.Load();
             // This is set before RefreshAll so the first render shows the saved workspace name.
             ViewModel.CurrentWorkspaceName = wsInfo.Name;
@@ -134,7 +134,7 @@ namespace TesQ.UI
                 var slideAnim = new DoubleAnimation(20, 0, TimeSpan.FromMilliseconds(200)) { EasingFunction = easing };
                 var showAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150)) { EasingFunction = easing };
 
-                // 되돌리기 가능 타입은 4초 유지 + 점진 페이드 (Issue 279/297), 일반은 2초(Issue 297: 3→2)
+                // 되돌리기 가능 타입은 4초 유지 + 점진 페이드, 일반은 2초
                 var holdSeconds = type == FlashType.Undo ? 4 : 2;
                 var fadeEase = new QuadraticEase { EasingMode = EasingMode.EaseIn };
                 var hideAnim = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(400))
@@ -219,7 +219,7 @@ namespace TesQ.UI
         }
 
         /// <summary>
-        /// v0.8.0 Issue 296: 명령 실행 콜백.
+        /// 명령 실행 콜백.
         /// 추가 명령 시 되돌리기 메시지 표시 — RecentQueue 마지막 시간 비교 대신 이벤트 기반.
         /// </summary>
         private void OnCommandExecuted(object? _)
@@ -228,7 +228,7 @@ namespace TesQ.UI
             try { QuickInput.RefreshContext(); }
             catch (Exception ex) { ex.Ignore(); }
 
-            // 되돌리기 메시지: UndoService.PeekUndo가 Add이고 최근 2초 내 등록된 경우만 (Issue 294)
+            // 되돌리기 메시지: UndoService.PeekUndo가 Add이고 최근 2초 내 등록된 경우만
             try
             {
                 var undo = ServiceLocator.Undo?.PeekUndo;
@@ -261,7 +261,7 @@ namespace TesQ.UI
                 _trayIconHandle = CreateTrayIconHandle();
                 Win32Static.AddTrayIcon(hwnd, TrayIconId, _trayIconHandle, "TesQ");
 
-                // v0.7.0: 알람 서비스 시작
+                // 알람 서비스 시작
                 _alarmService = new AlarmService();
                 _alarmService.Start();
 
@@ -273,7 +273,7 @@ namespace TesQ.UI
                     Dispatcher.BeginInvoke(new Action(Hide));
                 }
 
-                // Issue 314: 새 버전 안내 (fire-and-forget, throttle 24h)
+                // 새 버전 안내 (fire-and-forget, throttle 24h)
                 _ = Infrastructure.UpdateNotificationService.CheckAndShowAsync();
             }
             catch (Exception ex)
@@ -312,7 +312,7 @@ namespace TesQ.UI
             {
                 if (msg == Win32Static.WM_HOTKEY)
                 {
-                    // Issue 64: HWND_BROADCAST 스팸 없음 — WindowManager.SendToMainProcess() 제거됨.
+                    // HWND_BROADCAST 스팸 없음 — WindowManager.SendToMainProcess() 제거됨.
                     // Pairing: WindowManager.ToggleDashboard 의 IsVisible 분기와 동일하게 유지해야 함.
                     // OverlayWindow.HwndHook은 자기 창만 받으므로 IsVisible 체크 불필요.
                     if (wParam.ToInt32() == HotKeyConst.HOTKEY_ID_OpenDashboard)
@@ -328,11 +328,11 @@ namespace TesQ.UI
                 }
                 else if (App.ActivateMessage != 0 && msg == App.ActivateMessage)
                 {
-                    // Issue 63: HWND_BROADCAST 방식에서 중복 실행 감지 후 BringToFront로 교체
+                    // HWND_BROADCAST 방식에서 중복 실행 감지 후 BringToFront로 교체
                     BringToFront();
                     handled = true;
                 }
-                else if (msg == 0x8001) // WM_APP + 1: 트레이 아이콘 콜백
+                else if (msg == Win32Static.WM_TRAYICON) // WM_APP + 1: 트레이 아이콘 콜백
                 {
                     // The low word of lParam carries the mouse message. ToInt64 avoids the
                     // OverflowException that ToInt32 throws on 64-bit when the upper bits are set.
@@ -362,7 +362,7 @@ namespace TesQ.UI
 
         /// <summary>
         /// 트레이 아이콘 핸들 생성. TesQ.ico가 있으면 우선 사용, 없으면 "Q" 폴백 비트맵.
-        /// Issue 56: 16x16 vs 32x32 의존성 감소 — 32x32 ICO도 16x16 픽셀 데이터로 디코딩 가능하므로
+        /// 16x16 vs 32x32 의존성 감소 — 32x32 ICO도 16x16 픽셀 데이터로 디코딩 가능하므로
         ///             IntPtr.Zero(시스템 기본 아이콘)를 사용하지 않고 동일한 아이콘 경로를 reuse.
         /// </summary>
         private static IntPtr CreateTrayIconHandle()
@@ -405,11 +405,11 @@ namespace TesQ.UI
                 // close when the user clicks elsewhere.
                 Win32Static.SetForegroundWindow(hwnd);
 
-                // Issue 57: THREADID flag 대신 hwnd를 owner로 전달하여 WM_MENUOPEN/CLOSE가
+                // THREADID flag 대신 hwnd를 owner로 전달하여 WM_MENUOPEN/CLOSE가
                 //          올바른 메시지 루프를 통해 발생하도록 함
                 int cmd = Win32Static.TrackPopupMenu(
                     hMenu,
-                    0x0122, // TPM_RETURNCMD | TPM_BOTTOMALIGN | TPM_RIGHTBUTTON
+                    Win32Static.TPM_RETURNCMD | Win32Static.TPM_BOTTOMALIGN | Win32Static.TPM_RIGHTBUTTON,
                     cursorPos.X, cursorPos.Y, 0, hwnd, IntPtr.Zero);
 
                 Win32Static.DestroyMenu(hMenu);
@@ -466,9 +466,9 @@ namespace TesQ.UI
         {
             try
             {
-                // Issue 68: 앱 종료 시 진행 중인 Focus 세션을 종료. focus_sessions 테이블에 저장되지 않으면
+                // 앱 종료 시 진행 중인 Focus 세션을 종료. focus_sessions 테이블에 저장되지 않으면
                 // 다음 실행 시 "미종료 세션" 진단 메시지로 거짓 경고가 표시됨.
-                // v0.8.0 Issue 216: pendingIdle 명시적 전달로 IdleDetector.IsIdle 영구 가드 버그 fix
+                // pendingIdle 명시적 전달로 IdleDetector.IsIdle 영구 가드 버그 fix
                 try
                 {
                     // A failure here is swallowed so the alarm, hotkey and tray cleanup below
@@ -479,7 +479,7 @@ namespace TesQ.UI
                 }
                 catch { /* 종료 시 예외는 무시 */ }
 
-                // Issue 66: AlarmService 정상 종료 (타이머 정지 + 알림 정리)
+                // AlarmService 정상 종료 (타이머 정지 + 알림 정리)
                 try
                 {
                     _alarmService?.Stop();
@@ -780,7 +780,7 @@ namespace TesQ.UI
             catch (Exception ex) { ex.Handling(); }
         }
 
-        /// <summary>Issue 70: Memo 카드 접기/펼치기 — Border의 TextBlock.MaxHeight 토글.</summary>
+        /// <summary>Memo 카드 접기/펼치기 — Border의 TextBlock.MaxHeight 토글.</summary>
         private const double MemoCollapsedHeight = 56; // 약 3줄
         private void ToggleMemoCollapse_Click(object sender, RoutedEventArgs e)
         {
@@ -829,7 +829,7 @@ namespace TesQ.UI
             return null;
         }
 
-        /// <summary>Issue 70: 저장소 본문(Tag)을 클립보드로 복사.</summary>
+        /// <summary>저장소 본문(Tag)을 클립보드로 복사.</summary>
         private void CopyStorageMemo_Click(object sender, RoutedEventArgs e)
         {
             try

@@ -147,11 +147,11 @@ public partial class QuickInputControl : UserControl
             var tierBrush = (Brush)Application.Current.Resources["Brush.Highlight.Tier"]!;
             var defaultFg = (Brush)Application.Current.Resources["Brush.Text.Primary"]!;
 
-            // Step 1: 전체 텍스트를 기본 색으로 리셋 (이전 강조 제거)
+            // 전체 텍스트를 기본 색으로 리셋 (이전 강조 제거)
             new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd)
                 .ApplyPropertyValue(TextElement.ForegroundProperty, defaultFg);
 
-            // Step 2: 패턴별 강조 색 적용
+            // 패턴별 강조 색 적용
             foreach (Match m in _tokenRegex.Matches(text))
             {
                 Brush? color = null;

@@ -125,15 +125,15 @@ public partial class SettingsWindow : BaseModalWindow
             var key     = e.Key == Key.System ? e.SystemKey : e.Key;
             // Win is read from the live key state of both Windows keys. The high bit means the key
             // is down.
-            var winDown = (Win32Static.GetAsyncKeyState(0x5B) & 0x8000) != 0
-                       || (Win32Static.GetAsyncKeyState(0x5C) & 0x8000) != 0;
+            var winDown = (Win32Static.GetAsyncKeyState(Win32Static.VK_LWIN) & 0x8000) != 0
+                       || (Win32Static.GetAsyncKeyState(Win32Static.VK_RWIN) & 0x8000) != 0;
             // Bit values as RegisterHotKey takes them: Alt 1, Ctrl 2, Shift 4, Win 8. For example,
             // Ctrl+Shift gives 6.
             var mod = 0;
-            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))     mod |= 0x0001;
-            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) mod |= 0x0002;
-            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))   mod |= 0x0004;
-            if (winDown)                                          mod |= 0x0008;
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))     mod |= Win32Static.MOD_ALT;
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) mod |= Win32Static.MOD_CONTROL;
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))   mod |= Win32Static.MOD_SHIFT;
+            if (winDown)                                          mod |= Win32Static.MOD_WIN;
 
             // A key without any modifier is ignored and capture stays active.
             if (mod == 0) { e.Handled = true; return; }

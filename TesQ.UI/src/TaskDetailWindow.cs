@@ -19,10 +19,6 @@ using TesQ.Core.Services;
 using TesQ.UI.Infrastructure;
 using TesQ.UI.ViewModels;
 
-// WinForms 네임스페이스와 WPF 클래스 이름이 충돌하므로 별칭으로 구분
-using WfClipboard  = System.Windows.Clipboard;
-using WfDataObject = System.Windows.DataObject;
-
 namespace TesQ.UI
 {
     public partial class TaskDetailWindow : Window
@@ -130,7 +126,7 @@ namespace TesQ.UI
         }
 
         // =========================================================
-        //  템플릿 선택 팝업 (GPC06-02)
+        //  템플릿 선택 팝업
         // =========================================================
         private void OnTemplateApplyRequested(object? sender, EventArgs e)
         {
@@ -206,9 +202,8 @@ namespace TesQ.UI
             Win32Static.ApplyRoundedCorners(hwnd);
 
             // 관리자 권한 프로세스에서도 드래그앤드롭 수신 허용
-            //   WM_DROPFILES(0x0233) = 563, WM_COPYGLOBALDATA(0x0049) = 73, MSGFLT_ALLOW(1)
-            Win32Static.ChangeWindowMessageFilterEx(hwnd, 563u, 1u, IntPtr.Zero);
-            Win32Static.ChangeWindowMessageFilterEx(hwnd, 73u, 1u, IntPtr.Zero);
+            Win32Static.ChangeWindowMessageFilterEx(hwnd, Win32Static.WM_DROPFILES, Win32Static.MSGFLT_ALLOW, IntPtr.Zero);
+            Win32Static.ChangeWindowMessageFilterEx(hwnd, Win32Static.WM_COPYGLOBALDATA, Win32Static.MSGFLT_ALLOW, IntPtr.Zero);
 
             // DragAcceptFiles registers the window to receive WM_DROPFILES, which DropFilesHook
             // then reads.
@@ -244,14 +239,14 @@ namespace TesQ.UI
         }
 
         // =========================================================
-        //  복사 버튼 (GPC03-05)
+        //  복사 버튼
         // =========================================================
         private void CopyMemoButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 // 복사 대상은 메모 본문만 (명확성).
-                WfClipboard.SetText(ViewModel.MemoText ?? string.Empty);
+                Clipboard.SetText(ViewModel.MemoText ?? string.Empty);
             }
             catch (Exception ex) { ex.Ignore(); }
         }
@@ -455,10 +450,9 @@ namespace TesQ.UI
         // =========================================================
         private IntPtr DropFilesHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            const int WM_DROPFILES = 0x0233;
             // Other messages leave handled untouched and return zero, so WPF processes them
             // normally.
-            if (msg != WM_DROPFILES) return IntPtr.Zero;
+            if (msg != Win32Static.WM_DROPFILES) return IntPtr.Zero;
 
             // Marking WM_DROPFILES handled keeps default processing from running on a handle that
             // DragFinish releases below.
@@ -532,7 +526,7 @@ namespace TesQ.UI
             ViewModel.AddScript(dest.RelativePath, null);
         }
 
-        private async void OnScriptAddConfirmed(object? sender, (string FileName, string Content, string? Memo) e)
+        private async void OnScriptAddConfirmed(object? sender, (string FileName, string Content, string? Label) e)
         {
             try
             {
@@ -547,7 +541,7 @@ namespace TesQ.UI
                 // non-ASCII script text as UTF-8.
                 await File.WriteAllTextAsync(dest.AbsolutePath, e.Content, System.Text.Encoding.UTF8);
 
-                ViewModel.AddScript(dest.RelativePath, e.Memo);
+                ViewModel.AddScript(dest.RelativePath, e.Label);
                 // The script input is cleared only after the file is written and registered. On an
                 // exception the user's text stays in place.
                 ViewModel.IsScriptInputVisible = false;
@@ -764,7 +758,7 @@ namespace TesQ.UI
                 // A file drop list puts the file itself on the clipboard, so Explorer and other
                 // programs paste the file rather than its path.
                 var files = new StringCollection { absPath };
-                WfClipboard.SetFileDropList(files);
+                Clipboard.SetFileDropList(files);
                 ViewModel.ShowStatusMessage?.Invoke("클립보드에 복사됨");
             }
             catch (Exception ex) { ex.Handling(); }
@@ -861,9 +855,8 @@ namespace TesQ.UI
             int l1Index = 0;
             FrameworkElement? currentTaskRow = null;
 
-            foreach (var l1 in l1List)
+            foreach (var currentL1 in l1List)
             {
-                var currentL1 = l1;
                 var l2Children = l2List.Where(x => x.ParentId == currentL1.Id).ToList();
 
                 // L1 상단 섹션 구분선
@@ -908,9 +901,8 @@ namespace TesQ.UI
                         toggleTb, fgPrimary, fgMuted, hoverBg));
                 }
 
-                foreach (var l2 in l2Children)
+                foreach (var currentL2 in l2Children)
                 {
-                    var currentL2 = l2;
                     var l3Children = contexts.Where(t => t.L2Id == currentL2.Id).ToList();
 
                     if (currentL2.Id == ViewModel.TaskId)
@@ -1137,10 +1129,10 @@ namespace TesQ.UI
             // types keep their stored content unchanged.
             if (item.Type == "File" || item.Type == "Image")
             {
-                string destAbsPath = AppDbContext.ResolveAttachmentPath(item.Content);
+                string sourceAbsPath = AppDbContext.ResolveAttachmentPath(item.Content);
                 // If the file is missing, the method returns before the database is touched, so
                 // the attachment stays where it was.
-                if (!File.Exists(destAbsPath))
+                if (!File.Exists(sourceAbsPath))
                 {
                     TesQMessageBox.Show("원본 파일을 찾을 수 없습니다.", "이동 실패",
                             MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1152,7 +1144,7 @@ namespace TesQ.UI
                     targetTaskId.ToString("N"));
                 Directory.CreateDirectory(attachmentDir);
 
-                string fileName = Path.GetFileName(destAbsPath);
+                string fileName = Path.GetFileName(sourceAbsPath);
                 string targetAbsPath = Path.Combine(attachmentDir, fileName);
 
                 if (File.Exists(targetAbsPath))
@@ -1167,7 +1159,7 @@ namespace TesQ.UI
 
                 // The file is moved before the database update, so the stored path points at a
                 // file that already exists.
-                File.Move(destAbsPath, targetAbsPath);
+                File.Move(sourceAbsPath, targetAbsPath);
                 // Separators in the stored path are normalized to '/'.
                 newRelativePath = Path.Combine("attachments", targetTaskId.ToString("N"), fileName).Replace('\\', '/');
             }
@@ -1246,7 +1238,7 @@ namespace TesQ.UI
             if (sender is not Border border || border.Tag is not ChecklistItemEditorVm item) return;
             _draggedCheckItem = item;
             _dragSourceBorder = border;
-            var data = new WfDataObject("ChecklistItem", item);
+            var data = new DataObject("ChecklistItem", item);
             // DoDragDrop blocks until the drag ends, and CheckItem_Drop runs inside this call. So
             // the two fields below hold the dragged item for the whole drag and are cleared only
             // once it is over.
@@ -1300,11 +1292,11 @@ namespace TesQ.UI
         private void PasteFromClipboard()
         {
             // 파일 드롭 리스트 (탐색기에서 복사)
-            if (WfClipboard.ContainsFileDropList())
+            if (Clipboard.ContainsFileDropList())
             {
                 // The clipboard is checked in order: a file list from Explorer first, then a
                 // bitmap, then text. Null entries in the list are skipped.
-                foreach (var srcFile in WfClipboard.GetFileDropList()!.Cast<string>())
+                foreach (var srcFile in Clipboard.GetFileDropList()!.Cast<string>())
                 {
                     if (srcFile is null) continue;
                     bool isImage = _imageExts.Contains(Path.GetExtension(srcFile));
@@ -1314,9 +1306,9 @@ namespace TesQ.UI
             }
 
             // 클립보드 이미지 (스크린샷 등)
-            if (WfClipboard.ContainsImage())
+            if (Clipboard.ContainsImage())
             {
-                var bmp = WfClipboard.GetImage();
+                var bmp = Clipboard.GetImage();
                 // GetImage can return null even after ContainsImage.
                 if (bmp is null) return;
                 string attachmentDir = Path.Combine(
@@ -1336,9 +1328,9 @@ namespace TesQ.UI
             }
 
             // URL 텍스트 → 링크 추가
-            if (WfClipboard.ContainsText())
+            if (Clipboard.ContainsText())
             {
-                string text = WfClipboard.GetText().Trim();
+                string text = Clipboard.GetText().Trim();
                 // Only absolute http or https URLs become links; any other text is ignored.
                 if (Uri.TryCreate(text, UriKind.Absolute, out var uri)
                     && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))

@@ -500,7 +500,7 @@ public class TaskDetailViewModel : ViewModelBase
 
     public event EventHandler? TemplateApplyRequested;
 
-    public event EventHandler<(string fileName, string content, string? _)>? ScriptAddConfirmed;
+    public event EventHandler<(string fileName, string content, string? label)>? ScriptAddConfirmed;
 
     public event EventHandler<string>? ScriptRunRequested;
 
