@@ -61,7 +61,7 @@ public partial class AppFocusBadgeWindow : Window
         Close();
     }
 
-    private void Badge_Click(object s, System.Windows.Input.MouseButtonEventArgs e)
+    private void Badge_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // The timer is stopped first so a click never also fires the auto-close callback.
         _autoClose.Stop();

@@ -29,8 +29,8 @@ public partial class SurveyWindow : BaseModalWindow
             // Malformed JSON throws and is swallowed. Checkboxes set before the failure keep their
             // values.
             using var doc = JsonDocument.Parse(json);
-            if (!doc.RootElement.TryGetProperty("answers", out var response)) return;
-            if (response.TryGetProperty("needs", out var needs))
+            if (!doc.RootElement.TryGetProperty("answers", out var answers)) return;
+            if (answers.TryGetProperty("needs", out var needs))
             {
                 SetCheck(needs, "multi_device", MultiDeviceCheck);
                 SetCheck(needs, "cloud_backup", CloudBackupCheck);
@@ -40,9 +40,9 @@ public partial class SurveyWindow : BaseModalWindow
                 SetCheck(needs, "recurring_tasks", RecurringTasksCheck);
                 SetCheck(needs, "daily_report", DailyReportCheck);
             }
-            if (response.TryGetProperty("context_text", out var context) && context.ValueKind == JsonValueKind.String)
+            if (answers.TryGetProperty("context_text", out var context) && context.ValueKind == JsonValueKind.String)
                 ContextTextBox.Text = context.GetString() ?? "";
-            if (response.TryGetProperty("short_feedback", out var feedback) && feedback.ValueKind == JsonValueKind.String)
+            if (answers.TryGetProperty("short_feedback", out var feedback) && feedback.ValueKind == JsonValueKind.String)
                 ShortFeedbackBox.Text = feedback.GetString() ?? "";
             StatusText.Text = "이전에 보낸 의견을 불러왔습니다.";
         }

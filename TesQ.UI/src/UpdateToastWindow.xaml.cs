@@ -188,10 +188,9 @@ public partial class UpdateToastWindow : Window
         string? exePath = Environment.ProcessPath;
         if (!string.IsNullOrEmpty(exePath))
         {
-            int myPid = Environment.ProcessId;
             Process.Start(new ProcessStartInfo(exePath)
             {
-                Arguments        = $"--relaunch-after-pid {myPid}",
+                Arguments        = $"--relaunch-after-pid {Environment.ProcessId}",
                 UseShellExecute  = false,
             });
         }

@@ -168,13 +168,13 @@ public static class WindowManager
     {
         if (_instance is null) return;
         Core.Data.AppDbContext.InitializeSchema(Core.Data.AppDbContext.CurrentDbPath);
-        var q = new Core.Services.QueueManager();
-        q.NormalizeSequences();
-        Core.Services.ServiceLocator.Initialize(q);
+        var newQueue = new Core.Services.QueueManager();
+        newQueue.NormalizeSequences();
+        Core.Services.ServiceLocator.Initialize(newQueue);
         ServiceLocator.Undo?.Clear();
-        _instance.ViewModel.ReplaceQueue(q);
+        _instance.ViewModel.ReplaceQueue(newQueue);
         _instance.RefreshQueue();
-        _overlay?.ViewModel.ReplaceQueue(q);
+        _overlay?.ViewModel.ReplaceQueue(newQueue);
         if (_overlay?.IsVisible == true)
         {
             _overlay!.RefreshOverlay();

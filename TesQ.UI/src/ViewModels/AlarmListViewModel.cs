@@ -74,16 +74,16 @@ public class AlarmListViewModel : ViewModelBase
             // Unless ShowAll is on, alarms that have already fired are skipped.
             Items.Clear();
             var all = _queue.GetAllAlarms();
-            foreach (var (a, title) in all)
+            foreach (var (alarm, title) in all)
             {
-                if (!_showAll && a.IsTriggered) continue;
+                if (!_showAll && alarm.IsTriggered) continue;
                 Items.Add(new AlarmListItemVm
                 {
-                    AlarmId = a.Id,
-                    TaskId = a.TaskId,
+                    AlarmId = alarm.Id,
+                    TaskId = alarm.TaskId,
                     TaskTitle = title,
-                    AlarmTime = a.AlarmTime,
-                    IsTriggered = a.IsTriggered,
+                    AlarmTime = alarm.AlarmTime,
+                    IsTriggered = alarm.IsTriggered,
                 });
             }
         }

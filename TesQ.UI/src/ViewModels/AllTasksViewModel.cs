@@ -205,15 +205,14 @@ public class AllTasksViewModel : ViewModelBase
 
         foreach (var (l1Id, l1Title) in l1Roots)
         {
-            // Despite the name, this holds every task under the L1, so Count is the L1 total.
-            var l2Items    = _allItems.Where(i => i.L1Id == l1Id).ToList();
+            var l1Items    = _allItems.Where(i => i.L1Id == l1Id).ToList();
             var isExpanded = _l1Expanded.GetValueOrDefault(l1Id ?? Guid.Empty, true);
             var isL1Selected = !_isAllSelected && _selectedL1Id == l1Id && !_selectedL2Id.HasValue;
 
             TreeItems.Add(new AllTasksTreeL1Item
             {
                 Label      = l1Title,
-                Count      = l2Items.Count,
+                Count      = l1Items.Count,
                 L1Id       = l1Id,
                 IsSelected = isL1Selected,
                 IsExpanded = isExpanded,
@@ -222,13 +221,13 @@ public class AllTasksViewModel : ViewModelBase
             if (isExpanded)
             {
                 var seenL2 = new HashSet<Guid?>();
-                foreach (var item in l2Items)
+                foreach (var item in l1Items)
                 {
                     if (!seenL2.Add(item.L2Id)) continue;
                     TreeItems.Add(new AllTasksTreeL2Item
                     {
                         Label      = item.L2Title,
-                        Count      = l2Items.Count(x => x.L2Id == item.L2Id),
+                        Count      = l1Items.Count(x => x.L2Id == item.L2Id),
                         L2Id       = item.L2Id,
                         L1Id       = l1Id,
                         IsSelected = !_isAllSelected && _selectedL1Id == l1Id && _selectedL2Id == item.L2Id,

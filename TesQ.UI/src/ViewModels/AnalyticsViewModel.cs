@@ -171,9 +171,9 @@ public class AnalyticsViewModel : ViewModelBase
                 // last 364 days. ComputeStats applies the period itself.
                 var allHistory = _queue.GetHistoryQueue(null); // null: 전체 날짜 필터 없이 로드
                 var activeRows = _queue.GetAllActiveQueueWithContext();
-                var fogItems = _queue.GetFocusLogsWithContext(from, to); // 기간 기준 집계
+                var focusLogs = _queue.GetFocusLogsWithContext(from, to); // 기간 기준 집계
                 var s = ComputeStats(allHistory, activeRows, from, to, isAll);
-                var t = ComputeTimeStats(fogItems);
+                var t = ComputeTimeStats(focusLogs);
                 var h = ComputeHeatmap(allHistory);
                 return (s, t, h);
             }, ct);
@@ -292,12 +292,12 @@ public class AnalyticsViewModel : ViewModelBase
         var projectRows = l1Groups.Select(g =>
         {
             var total      = g.DoneCount + g.KilledCount + g.ActiveCount;
-            var donePct    = (double)g.DoneCount   / maxTotal;
-            var killedPct  = (double)g.KilledCount / maxTotal;
-            var activePct  = (double)g.ActiveCount / maxTotal;
+            var doneRatio   = (double)g.DoneCount   / maxTotal;
+            var killedRatio = (double)g.KilledCount / maxTotal;
+            var activeRatio = (double)g.ActiveCount / maxTotal;
             // The remainder pads shorter rows. The four parts always add up to the full width of a
             // row.
-            var emptyPct   = 1.0 - donePct - killedPct - activePct;
+            var emptyRatio  = 1.0 - doneRatio - killedRatio - activeRatio;
             var finishedTotal = g.DoneCount + g.KilledCount;
             // The rate counts only finished tasks: 3 done and 1 killed give 75%, whatever the
             // active count.
@@ -310,10 +310,10 @@ public class AnalyticsViewModel : ViewModelBase
                 KilledCount = g.KilledCount,
                 ActiveCount = g.ActiveCount,
                 RateText    = finishedTotal > 0 ? $"{rate}%" : "—",
-                DoneLength   = new GridLength(Math.Max(donePct   * 100, 0.1), GridUnitType.Star),
-                KilledLength = new GridLength(Math.Max(killedPct * 100, 0.1), GridUnitType.Star),
-                ActiveLength = new GridLength(Math.Max(activePct * 100, 0.1), GridUnitType.Star),
-                EmptyLength  = new GridLength(Math.Max(emptyPct  * 100, 0.1), GridUnitType.Star),
+                DoneLength   = new GridLength(Math.Max(doneRatio   * 100, 0.1), GridUnitType.Star),
+                KilledLength = new GridLength(Math.Max(killedRatio * 100, 0.1), GridUnitType.Star),
+                ActiveLength = new GridLength(Math.Max(activeRatio * 100, 0.1), GridUnitType.Star),
+                EmptyLength  = new GridLength(Math.Max(emptyRatio  * 100, 0.1), GridUnitType.Star),
             };
         }).ToList();
 

@@ -339,7 +339,7 @@ namespace TesQ.UI.ViewModels
                             CreateNoWindow = true
                         };
                         var proc = Process.Start(psi);
-                        StatusFlash?.Invoke($"스크립트 실행 중...");
+                        StatusFlash?.Invoke("스크립트 실행 중...");
                         // The wait for exit runs off the UI thread so the window stays responsive.
                         // The result goes back through the Dispatcher because StatusFlash handlers
                         // touch the UI.
@@ -431,10 +431,10 @@ namespace TesQ.UI.ViewModels
         private void RefreshL1()
         {
             var l1List = _queue.GetL1List();
-            var focused = _queue.GetFocusedL1Id();
+            var focusedId = _queue.GetFocusedL1Id();
 
-            L1Items = l1List.Select(t => new L1CardItem(t.Id, t.Title, t.Id == focused)).ToList();
-            FocusedL1HasDetails = focused.HasValue && _queue.GetTaskIdsWithDetails([focused.Value]).Count > 0;
+            L1Items = l1List.Select(t => new L1CardItem(t.Id, t.Title, t.Id == focusedId)).ToList();
+            FocusedL1HasDetails = focusedId.HasValue && _queue.GetTaskIdsWithDetails([focusedId.Value]).Count > 0;
         }
 
         private void RefreshL2()
@@ -499,8 +499,8 @@ namespace TesQ.UI.ViewModels
                     var (w, h) = GetL3Size(restCount - 1 - i);
                     // A category marker appears where the tier differs from the card before it in
                     // reversed order; the first card never gets one.
-                    bool showCat = i > 0 && reversedRest[i - 1].Tier != t.Tier;
-                    return new L3QueueItem(t.Id, t.Title, t.Tier, t.DeferCount, w, h, showCat);
+                    bool isNewTierGroup = i > 0 && reversedRest[i - 1].Tier != t.Tier;
+                    return new L3QueueItem(t.Id, t.Title, t.Tier, t.DeferCount, w, h, isNewTierGroup);
                 }).ToList();
 
                 // The count leaves out the head shown on the main card, so a queue of 4 reads "3

@@ -34,7 +34,7 @@ public class HistoryViewModel : ViewModelBase
     /// <summary>
     /// Null means no status filter, and ApplyFilter then keeps every status.
     /// </summary>
-    private string       _statusFilter = null!;
+    private string?      _statusFilter;
     private string       _searchText   = "";
     private bool         _isPopulating = false;
 
@@ -93,7 +93,7 @@ public class HistoryViewModel : ViewModelBase
 
     public void SetStatusFilter(string? filter)
     {
-        _statusFilter = filter!;
+        _statusFilter = filter;
         ApplyFilter();
     }
 

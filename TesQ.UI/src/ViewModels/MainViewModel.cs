@@ -23,8 +23,8 @@ namespace TesQ.UI.ViewModels
         /// <summary>
         /// CallerMemberName supplies the calling property's name.
         /// </summary>
-        protected void Notify([CallerMemberName] string? n = null)
-            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+        protected void Notify([CallerMemberName] string? propertyName = null)
+            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         public Guid   Id    { get; }
         public string Title { get; }
@@ -105,8 +105,8 @@ namespace TesQ.UI.ViewModels
             set { if (_isChecked != value) { _isChecked = value; Notify(); } }
         }
         public event PropertyChangedEventHandler? PropertyChanged;
-        private void Notify([CallerMemberName] string? n = null)
-            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+        private void Notify([CallerMemberName] string? propertyName = null)
+            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     public class StorageSectionVm

@@ -271,11 +271,11 @@ public class SettingsViewModel : ViewModelBase
     /// </summary>
     private BackupScope BuildScope()
     {
-        var s = BackupScope.None;
-        if (BackupDb) s |= BackupScope.Database;
-        if (BackupAttachments) s |= BackupScope.Attachments;
-        if (BackupSettings) s |= BackupScope.Settings;
-        return s;
+        var scope = BackupScope.None;
+        if (BackupDb) scope |= BackupScope.Database;
+        if (BackupAttachments) scope |= BackupScope.Attachments;
+        if (BackupSettings) scope |= BackupScope.Settings;
+        return scope;
     }
 
     private async Task RunBackupNow()
